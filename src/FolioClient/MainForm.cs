@@ -341,7 +341,7 @@ internal sealed class MainForm : Form
             await Task.Delay(2500);
             Directory.CreateDirectory(_driveDir);
             string shotPath = Path.Combine(_driveDir, "01-folio-fixture-home.png");
-            await using (FileStream stream = new(shotPath, FileMode.Create, FileAccess.Write))
+            using (FileStream stream = new(shotPath, FileMode.Create, FileAccess.Write))
             {
                 // Captures only the rendered page. The request header is not part of the image.
                 await _web.CoreWebView2.CapturePreviewAsync(
