@@ -12,7 +12,10 @@ internal static class Brand
     /// Used as a request filter with "*" appended and as a StartsWith prefix. Its trailing slash
     /// keeps matching to this path.
     /// </summary>
-    public const string FixtureUrl = "https://fixture-portal.example/folio-fixture/";
+    public static readonly string FixtureUrl =
+        System.Environment.GetEnvironmentVariable("FOLIO_FIXTURE_URL") is { Length: > 0 } url
+            ? url
+            : "https://fixture-portal.example/folio-fixture/";
     /// <summary>
     /// Not used in the code shown here. Header matching relies only on the URL prefix.
     /// </summary>
