@@ -61,8 +61,7 @@ public sealed class MainFormTests : IClassFixture<FixtureProcess>
     [Fact]
     public void BlankTokenAsksForOneAndStartsNothing() => OnUiThread(form =>
     {
-        Find<TextBox>(form).Text = "   ";
-        Find<Button>(form, button => button.Text == "Open the fixture").PerformClick();
+        Connect(form, "   ");
         PumpUntil(() => Find<Label>(form, label => label.Text == "A fixture session token is required.") != null);
         Assert.False(File.Exists(_tokenPath));
         Assert.Null(Find<WebView2>(form).CoreWebView2);
