@@ -307,6 +307,10 @@ internal sealed class MainForm : Form
             _web.Visible = false;
             _connectPanel.Visible = false;
             _errorPanel.Visible = true;
+            if (_driveMode)
+            {
+                await FinishDriveAsync(false, "connect-failed");
+            }
         }
     }
 

@@ -45,6 +45,15 @@ public sealed class DriveModeTests : IClassFixture<FixtureProcess>
         Assert.False(File.Exists(Path.Combine(_driveDir, "01-folio-fixture-home.png")));
     }
 
+    [Fact]
+    public void FailedBrowserSetupEndsTheRunWithConnectFailed()
+    {
+        Directory.CreateDirectory(Path.Combine(_dataHome, "MivaRia"));
+        File.WriteAllText(Path.Combine(_dataHome, "MivaRia", "WebView2"), "");
+        Drive(FixtureProcess.Token, _fixture.Url);
+        Assert.Equal("exit:1 connect-failed\n", File.ReadAllText(Path.Combine(_driveDir, "drive-done.txt")));
+    }
+
     private void Drive(string token, string fixtureUrl)
     {
         ProcessStartInfo start = new("mono", $"\"{Path.Combine(FixtureProcess.BinDir, "FolioClient.exe")}\"")
