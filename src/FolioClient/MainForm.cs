@@ -139,6 +139,13 @@ internal sealed class MainForm : Form
         {
             _errorPanel.Visible = false;
             _web.Visible = true;
+            if (_web.CoreWebView2 is null)
+            {
+                // The browser setup failed on connect, so the whole connect runs again.
+                _ = ConnectAsync(fromUser: false);
+                return;
+            }
+
             _web.CoreWebView2?.Navigate(Brand.FixtureUrl);
         };
 

@@ -110,6 +110,19 @@ public sealed class MainFormTests : IClassFixture<FixtureProcess>
         Assert.False(Find<Label>(form, label => label.Text.StartsWith("FIXTURE_UNREACHABLE")).Visible);
     });
 
+    [Fact]
+    public void FailedBrowserSetupShowsTheErrorPanelAndRetrySetsItUp() => OnUiThread(form =>
+    {
+        string blocker = Path.Combine(Path.GetDirectoryName(_tokenPath), "WebView2");
+        Directory.CreateDirectory(Path.GetDirectoryName(_tokenPath));
+        File.WriteAllText(blocker, "");
+        Connect(form, FixtureProcess.Token);
+        PumpUntil(() => Find<Label>(form, label => label.Text.StartsWith("FIXTURE_UNREACHABLE")).Visible);
+        File.Delete(blocker);
+        Find<Button>(form, button => button.Text == "Retry").PerformClick();
+        PumpUntil(() => Find<WebView2>(form).CoreWebView2?.DocumentTitle == "Sample Library");
+    });
+
     private static void Connect(MainForm form, string token)
     {
         Find<TextBox>(form).Text = token;
