@@ -25,6 +25,7 @@ internal sealed class MainForm : Form
     private readonly Panel _header = new();
     private readonly Label _brandLabel = new();
     private readonly Button _aboutButton = new();
+    private readonly Button _tokenButton = new();
     private readonly Panel _connectPanel = new();
     private readonly Label _connectTitle = new();
     private readonly Label _connectHelp = new();
@@ -71,10 +72,24 @@ internal sealed class MainForm : Form
         _aboutButton.FlatStyle = FlatStyle.Flat;
         _aboutButton.ForeColor = Theme.Ink;
         _aboutButton.Click += (_, _) => ShowAbout();
+        _tokenButton.Text = "Change token";
+        _tokenButton.Dock = DockStyle.Right;
+        _tokenButton.Width = 96;
+        _tokenButton.FlatStyle = FlatStyle.Flat;
+        _tokenButton.ForeColor = Theme.Ink;
+        // Brings the connect panel back over the page, so a later connect can replace the token.
+        _tokenButton.Click += (_, _) =>
+        {
+            _web.Visible = false;
+            _errorPanel.Visible = false;
+            _connectPanel.Visible = true;
+            _statusLabel.Text = "";
+        };
         _header.Dock = DockStyle.Top;
         _header.Height = 46;
         _header.BackColor = Theme.PolishedDark;
         _header.Controls.Add(_brandLabel);
+        _header.Controls.Add(_tokenButton);
         _header.Controls.Add(_aboutButton);
 
         _connectTitle.Text = "Connect to the tester fixture";

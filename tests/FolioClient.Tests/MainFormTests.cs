@@ -123,6 +123,19 @@ public sealed class MainFormTests : IClassFixture<FixtureProcess>
         PumpUntil(() => Find<WebView2>(form).CoreWebView2?.DocumentTitle == "Sample Library");
     });
 
+    [Fact]
+    public void ChangeTokenAfterAWrongOneConnectsWithTheNewToken() => OnUiThread(form =>
+    {
+        WebView2 web = Find<WebView2>(form);
+        Connect(form, "wrong-token");
+        PumpUntil(() => web.CoreWebView2?.DocumentTitle == "Sign in");
+        Find<Button>(form, button => button.Text == "Change token").PerformClick();
+        Assert.True(Find<TextBox>(form).Visible);
+        Connect(form, FixtureProcess.Token);
+        PumpUntil(() => web.CoreWebView2.DocumentTitle == "Sample Library");
+        Assert.Equal(FixtureProcess.Token, File.ReadAllText(_tokenPath));
+    });
+
     private static void Connect(MainForm form, string token)
     {
         Find<TextBox>(form).Text = token;
