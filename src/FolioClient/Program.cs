@@ -40,7 +40,12 @@ internal static class Program
         // Routes UI-thread exceptions to ThreadException instead of the default error dialog.
         Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
         Application.ThreadException +=
-            (_, _) => ShowFault();
+            (_, _) =>
+            {
+                ShowFault();
+                // The dialog says the app has stopped, so it stops.
+                Application.Exit();
+            };
         AppDomain.CurrentDomain.UnhandledException +=
             (_, _) => ShowFault();
         // Marking the task exception as observed stops it from being raised again when the task is
