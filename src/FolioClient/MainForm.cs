@@ -161,7 +161,7 @@ internal sealed class MainForm : Form
                 return;
             }
 
-            _web.CoreWebView2?.Navigate(Brand.FixtureUrl);
+            _web.CoreWebView2.Navigate(Brand.FixtureUrl);
         };
 
         _errorPanel.Dock = DockStyle.Fill;
