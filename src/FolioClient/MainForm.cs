@@ -41,7 +41,7 @@ internal sealed class MainForm : Form
 
     public MainForm()
     {
-        Text = $"{Brand.ProductName}";
+        Text = Brand.ProductName;
         Width = 1180;
         Height = 820;
         MinimumSize = new Size(760, 520);
@@ -345,7 +345,7 @@ internal sealed class MainForm : Form
             _errorPanel.Visible = true;
             if (_driveMode)
             {
-                await FinishDriveAsync(false, $"navigation-failed");
+                await FinishDriveAsync(false, "navigation-failed");
             }
             return;
         }
